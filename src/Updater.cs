@@ -154,7 +154,7 @@ namespace InstallationMixpanelTracker
 namespace Updater {
     class Program
     {
-        static string url = "http://install.updates.example/package/abs/ie/update.xml";
+        static string url = Environment.GetEnvironmentVariable("UPDATER_URL") ?? "http://install.updates.example/package/abs/ie/update.xml";
         static string productName = "Dalrotia Browser Safety";
         static string MixpanelAPIKey = "YOUR_MIXPANEL_TOKEN";
 
