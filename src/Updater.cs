@@ -110,7 +110,7 @@ namespace InstallationMixpanelTracker
             var bytes = Encoding.UTF8.GetBytes(jsonData);
             var base64Encoded = Convert.ToBase64String(bytes);
             var requestString = System.Web.HttpUtility.UrlEncode(base64Encoded);
-            var requestUrl = String.Format("https://api.mixpanel.com/track/?data={0}", requestString);
+            var requestUrl = String.Format("{0}/track/?data={1}", System.Environment.GetEnvironmentVariable("MIXPANEL_URL") ?? "https://api.mixpanel.com", requestString);
 
             var client = new WebClient();
             client.DownloadString(requestUrl);

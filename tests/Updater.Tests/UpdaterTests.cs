@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -11,26 +13,24 @@ using Xunit;
 
 namespace Updater.Tests
 {
-    // Runs Updater.exe as its users do, a child process under mono, against the stand-ins in stubs/.
-    // The tests of one class run one after another.
+    // Runs Updater.exe as its users do, a child process under mono, against the stand-ins in stubs/;
+    // the tests of one class run one after another.
     public class UpdaterTests
     {
         static readonly string Stubs = FindStubs();
-        static readonly string UpdaterExe = typeof(Mixpanel).Assembly.Location;
+        static readonly string ProductIdMD5 = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes("00330-80000-00000-AA123"))).Replace("-", "").ToLower();
 
         static string FindStubs()
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs")))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return Path.Combine(dir, "stubs");
         }
 
         static string NewFolder()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "updater-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "updater-tests", Guid.NewGuid().ToString("N"))).FullName;
         }
 
         static int FreePort()
@@ -42,42 +42,47 @@ namespace Updater.Tests
             return port;
         }
 
-        // A registry folder in the form MONO_REGISTRY_PATH reads, with the product installed at the given version.
+        // A registry folder that MONO_REGISTRY_PATH can name, with the product installed at this version.
         static string Registry(string installedVersion)
         {
-            var dir = NewFolder();
-            var key = Path.Combine(dir, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "product");
-            Directory.CreateDirectory(key);
-            File.WriteAllText(Path.Combine(key, "values.xml"),
-                "<values><value name=\"DisplayName\" type=\"string\">Dalrotia Browser Safety</value>" +
+            var key = Directory.CreateDirectory(Path.Combine(NewFolder(), "LocalMachine/software/microsoft/windows/currentversion/uninstall/product"));
+            File.WriteAllText(Path.Combine(key.FullName, "values.xml"), "<values><value name=\"DisplayName\" type=\"string\">Dalrotia Browser Safety</value>" +
                 "<value name=\"DisplayVersion\" type=\"string\">" + installedVersion + "</value></values>");
-            return dir;
+            return key.Parent.Parent.Parent.Parent.Parent.Parent.FullName;
         }
 
-        // The stand-in update server, serving an update folder of its own.
+        static Process Start(string fileName, string arguments, StringBuilder output, params string[] environment)
+        {
+            var process = new Process { StartInfo = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
+            for (var i = 0; i < environment.Length; i += 2)
+                process.StartInfo.EnvironmentVariables[environment[i]] = environment[i + 1];
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        // The stand-in server (stubs/server.py) on an update folder of its own that announces 2.0.0.
         class Server : IDisposable
         {
-            public readonly int Port = FreePort();
-            public readonly string Folder = NewFolder();
+            public readonly string Url = "http://127.0.0.1:" + FreePort();
             readonly StringBuilder output = new StringBuilder();
-            Process process;
+            readonly Process process;
 
-            public Server(string updateXml = null, string package = "package")
+            public Server(string package = "package", string updateXml = null)
             {
-                File.WriteAllText(Path.Combine(Folder, "update.xml"), updateXml ??
-                    "<versioninfo><package version=\"2.0.0\">http://127.0.0.1:" + Port + "/package.msi</package></versioninfo>");
-                File.WriteAllText(Path.Combine(Folder, "package.msi"), package);
-                process = Start("python3", "\"" + Path.Combine(Stubs, "server.py") + "\" \"" + Folder + "\" " + Port, output);
-                for (var i = 0; i < 100; i++)
-                {
-                    try { new TcpClient("127.0.0.1", Port).Close(); return; }
+                var folder = NewFolder();
+                File.WriteAllText(Path.Combine(folder, "update.xml"), updateXml ?? "<versioninfo><package version=\"2.0.0\">" + Url + "/package.msi</package></versioninfo>");
+                File.WriteAllText(Path.Combine(folder, "package.msi"), package);
+                process = Start("python3", Path.Combine(Stubs, "server.py") + " " + folder + " " + new Uri(Url).Port, output);
+                for (var tries = 0; tries < 100; tries++)
+                    try { new TcpClient("127.0.0.1", new Uri(Url).Port).Close(); break; }
                     catch (SocketException) { Thread.Sleep(100); }
-                }
             }
 
-            public string Url { get { return "http://127.0.0.1:" + Port; } }
-
-            // What the stand-in printed and logged; stops it.
+            // Stops the stand-in; returns what it printed and logged.
             public string Output()
             {
                 Dispose();
@@ -92,31 +97,41 @@ namespace Updater.Tests
             }
         }
 
-        static Process Start(string fileName, string arguments, StringBuilder output, params string[] environment)
+        static int RunUpdater(string registry, string url, out string output)
         {
-            var info = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            for (var i = 0; i < environment.Length; i += 2)
-                info.EnvironmentVariables[environment[i]] = environment[i + 1];
-            var process = new Process { StartInfo = info };
-            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            process.Start();
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
-        }
-
-        // Runs Updater.exe under mono; returns its exit code and output.
-        static Tuple<int, string> RunUpdater(string registry, string updaterUrl)
-        {
-            var output = new StringBuilder();
-            var process = Start("mono", "\"" + UpdaterExe + "\"", output,
-                "MONO_REGISTRY_PATH", registry,
-                "UPDATER_URL", updaterUrl,
-                "TMPDIR", NewFolder());
+            var text = new StringBuilder();
+            var process = Start("mono", typeof(Mixpanel).Assembly.Location, text, "MONO_REGISTRY_PATH", registry, "UPDATER_URL", url + "/update.xml",
+                "MIXPANEL_URL", url, "PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), "TMPDIR", NewFolder());
             Assert.True(process.WaitForExit(60000), "Updater did not end");
             process.WaitForExit();
-            return Tuple.Create(process.ExitCode, output.ToString());
+            output = text.ToString();
+            return process.ExitCode;
+        }
+
+        [Fact]
+        public void UpdateIsApplied()
+        {
+            using (var server = new Server())
+            {
+                string output;
+                Assert.Equal(0, RunUpdater(Path.Combine(Stubs, "registry"), server.Url, out output));
+                Assert.Contains("executed with the code 0", output);
+                var served = server.Output();
+                Assert.Contains("GET /package.msi", served);
+                Assert.Contains("{\"event\": \"Updater Launched\"", served);
+                Assert.Contains("\"distinct_id\": \"" + ProductIdMD5 + "\", \"token\": \"YOUR_MIXPANEL_TOKEN\"", served);
+            }
+        }
+
+        [Fact]
+        public void FailedInstallEndsWithInstallersCode()
+        {
+            using (var server = new Server(""))
+            {
+                string output;
+                Assert.Equal(1619 % 256, RunUpdater(Path.Combine(Stubs, "registry"), server.Url, out output));
+                Assert.Contains("Failed", output);
+            }
         }
 
         [Theory]
@@ -126,9 +141,9 @@ namespace Updater.Tests
         {
             using (var server = new Server())
             {
-                var run = RunUpdater(installedVersion == null ? NewFolder() : Registry(installedVersion), server.Url + "/update.xml");
-                Assert.Equal(0, run.Item1);
-                Assert.Contains("Update is not applicable", run.Item2);
+                string output;
+                Assert.Equal(0, RunUpdater(installedVersion == null ? NewFolder() : Registry(installedVersion), server.Url, out output));
+                Assert.Contains("Update is not applicable", output);
                 Assert.DoesNotContain("package.msi", server.Output());
             }
         }
@@ -136,19 +151,33 @@ namespace Updater.Tests
         [Fact]
         public void UpdateInformationThatCannotBeLoadedEndsWithOne()
         {
-            var run = RunUpdater(Registry("1.0.0"), "http://127.0.0.1:" + FreePort() + "/update.xml");
-            Assert.Equal(1, run.Item1);
-            Assert.Contains("Problem during XML loading", run.Item2);
+            string output;
+            Assert.Equal(1, RunUpdater(Registry("1.0.0"), "http://127.0.0.1:" + FreePort(), out output));
+            Assert.Contains("Problem during XML loading", output);
         }
 
         [Fact]
         public void UpdateInformationWithoutPackageEndsWithOne()
         {
-            using (var server = new Server("<versioninfo><other version=\"2.0.0\"/></versioninfo>"))
+            using (var server = new Server(updateXml: "<versioninfo><other version=\"2.0.0\"/></versioninfo>"))
             {
-                var run = RunUpdater(Registry("1.0.0"), server.Url + "/update.xml");
-                Assert.Equal(1, run.Item1);
-                Assert.Contains("Problem during getting info from XML", run.Item2);
+                string output;
+                Assert.Equal(1, RunUpdater(Registry("1.0.0"), server.Url, out output));
+                Assert.Contains("Problem during getting info from XML", output);
+            }
+        }
+
+        [Fact]
+        public void TrackSendsParametersBesideMachineProperties()
+        {
+            using (var server = new Server())
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Stubs, "registry"));
+                Environment.SetEnvironmentVariable("MIXPANEL_URL", server.Url);
+                new Mixpanel("token").track("Test Event", new Dictionary<string, string> { { "Source", "test" } });
+                var served = server.Output();
+                Assert.Contains("{\"event\": \"Test Event\", \"properties\": {\"Source\": \"test\", \"$os\": ", served);
+                Assert.Contains("\"IE Version\": \"11\", \"Default Browser\": \"Internet Explorer\", \"distinct_id\": \"" + ProductIdMD5 + "\", \"token\": \"token\"}}", served);
             }
         }
     }
