@@ -45,10 +45,11 @@ namespace Updater.Tests
         // A registry folder that MONO_REGISTRY_PATH can name, with the product installed at this version.
         static string Registry(string installedVersion)
         {
-            var key = Directory.CreateDirectory(Path.Combine(NewFolder(), "LocalMachine/software/microsoft/windows/currentversion/uninstall/product"));
-            File.WriteAllText(Path.Combine(key.FullName, "values.xml"), "<values><value name=\"DisplayName\" type=\"string\">Dalrotia Browser Safety</value>" +
+            var registry = NewFolder();
+            var key = Directory.CreateDirectory(Path.Combine(registry, "LocalMachine/software/microsoft/windows/currentversion/uninstall/product")).FullName;
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"DisplayName\" type=\"string\">Dalrotia Browser Safety</value>" +
                 "<value name=\"DisplayVersion\" type=\"string\">" + installedVersion + "</value></values>");
-            return key.Parent.Parent.Parent.Parent.Parent.Parent.FullName;
+            return registry;
         }
 
         static Process Start(string fileName, string arguments, StringBuilder output, params string[] environment)
