@@ -68,7 +68,8 @@ namespace Updater.Tests
         // The stand-in server (stubs/server.py) on an update folder of its own that announces 2.0.0.
         class Server : IDisposable
         {
-            public readonly string Url = "http://127.0.0.1:" + FreePort();
+            readonly int port = FreePort();
+            public string Url { get { return "http://127.0.0.1:" + port; } }
             readonly StringBuilder output = new StringBuilder();
             readonly Process process;
 
@@ -77,9 +78,9 @@ namespace Updater.Tests
                 var folder = NewFolder();
                 File.WriteAllText(Path.Combine(folder, "update.xml"), updateXml ?? "<versioninfo><package version=\"2.0.0\">" + Url + "/package.msi</package></versioninfo>");
                 File.WriteAllText(Path.Combine(folder, "package.msi"), package);
-                process = Start("python3", Path.Combine(Stubs, "server.py") + " " + folder + " " + new Uri(Url).Port, output);
+                process = Start("python3", Path.Combine(Stubs, "server.py") + " " + folder + " " + port, output);
                 for (var tries = 0; tries < 100; tries++)
-                    try { new TcpClient("127.0.0.1", new Uri(Url).Port).Close(); break; }
+                    try { new TcpClient("127.0.0.1", port).Close(); break; }
                     catch (SocketException) { Thread.Sleep(100); }
             }
 
