@@ -18,6 +18,7 @@ namespace Updater.Tests
     public class UpdaterTests
     {
         static readonly string Stubs = FindStubs();
+        static readonly string StandInRegistry = Path.Combine(Stubs, "registry");
         static readonly string ProductIdMD5 = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes("00330-80000-00000-AA123"))).Replace("-", "").ToLower();
 
         static string FindStubs()
@@ -116,7 +117,7 @@ namespace Updater.Tests
             using (var server = new Server())
             {
                 string output;
-                Assert.Equal(0, RunUpdater(Path.Combine(Stubs, "registry"), server.Url, out output));
+                Assert.Equal(0, RunUpdater(StandInRegistry, server.Url, out output));
                 Assert.Contains("executed with the code 0", output);
                 var served = server.Output();
                 Assert.Contains("GET /package.msi", served);
@@ -131,7 +132,7 @@ namespace Updater.Tests
             using (var server = new Server(""))
             {
                 string output;
-                Assert.Equal(1619 % 256, RunUpdater(Path.Combine(Stubs, "registry"), server.Url, out output));
+                Assert.Equal(1619 % 256, RunUpdater(StandInRegistry, server.Url, out output));
                 Assert.Contains("Failed", output);
             }
         }
@@ -154,7 +155,7 @@ namespace Updater.Tests
         public void UpdateInformationThatCannotBeLoadedEndsWithOne()
         {
             string output;
-            Assert.Equal(1, RunUpdater(Registry("1.0.0"), "http://127.0.0.1:" + FreePort(), out output));
+            Assert.Equal(1, RunUpdater(StandInRegistry, "http://127.0.0.1:" + FreePort(), out output));
             Assert.Contains("Problem during XML loading", output);
         }
 
@@ -164,7 +165,7 @@ namespace Updater.Tests
             using (var server = new Server(updateXml: "<versioninfo><other version=\"2.0.0\"/></versioninfo>"))
             {
                 string output;
-                Assert.Equal(1, RunUpdater(Registry("1.0.0"), server.Url, out output));
+                Assert.Equal(1, RunUpdater(StandInRegistry, server.Url, out output));
                 Assert.Contains("Problem during getting info from XML", output);
             }
         }
@@ -174,7 +175,7 @@ namespace Updater.Tests
         {
             using (var server = new Server())
             {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Stubs, "registry"));
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", StandInRegistry);
                 Environment.SetEnvironmentVariable("MIXPANEL_URL", server.Url);
                 new Mixpanel("token").track("Test Event", new Dictionary<string, string> { { "Source", "test" } });
                 var served = server.Output();
