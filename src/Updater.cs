@@ -28,16 +28,19 @@ namespace Updater
                 if (sk1 == null)
                     continue;
                 string[] appKeyNames = sk1.GetSubKeyNames();
+                sk1.Close();
                 foreach (string appKeyName in appKeyNames)
                 {
-                    RegistryKey skApp = rk.OpenSubKey(subKey + @"\" + appKeyName);
-                    if (skApp == null)
-                        continue;
-                    string appDisplayName = (string)skApp.GetValue("DisplayName");
-                    if (appDisplayName == nameToSearch)
+                    using (RegistryKey skApp = rk.OpenSubKey(subKey + @"\" + appKeyName))
                     {
-                        string appVersion = (string)skApp.GetValue("DisplayVersion");
-                        return appVersion;
+                        if (skApp == null)
+                            continue;
+                        string appDisplayName = (string)skApp.GetValue("DisplayName");
+                        if (appDisplayName == nameToSearch)
+                        {
+                            string appVersion = (string)skApp.GetValue("DisplayVersion");
+                            return appVersion;
+                        }
                     }
                 }
 
@@ -112,8 +115,8 @@ namespace InstallationMixpanelTracker
             var requestString = System.Web.HttpUtility.UrlEncode(base64Encoded);
             var requestUrl = String.Format("{0}/track/?data={1}", System.Environment.GetEnvironmentVariable("MIXPANEL_URL") ?? "https://api.mixpanel.com", requestString);
 
-            var client = new WebClient();
-            client.DownloadString(requestUrl);
+            using (var client = new WebClient())
+                client.DownloadString(requestUrl);
         }
 
         private string GetDefaultBrowser()
@@ -247,7 +250,7 @@ namespace Updater {
             Console.WriteLine("installing package from " + package.DownloadUri);
             using (var client = new WebClient())
             {
-                var fileInfo = new FileInfo(Path.Combine(Path.GetTempPath(), "abs.msi"));
+                var fileInfo = new FileInfo(Path.Combine(Path.GetTempPath(), Path.ChangeExtension(Path.GetRandomFileName(), ".msi")));
                 client.DownloadFile(package.DownloadUri, fileInfo.FullName);
                 var process = new Process();
 

@@ -100,11 +100,11 @@ namespace Updater.Tests
             }
         }
 
-        static int RunUpdater(string registry, string url, out string output)
+        static int RunUpdater(string registry, string url, out string output, string temp = null)
         {
             var text = new StringBuilder();
             var process = Start("mono", typeof(Mixpanel).Assembly.Location, text, "MONO_REGISTRY_PATH", registry, "UPDATER_URL", url + "/update.xml",
-                "MIXPANEL_URL", url, "PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), "TMPDIR", NewFolder());
+                "MIXPANEL_URL", url, "PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), "TMPDIR", temp ?? NewFolder());
             Assert.True(process.WaitForExit(60000), "Updater did not end");
             process.WaitForExit();
             output = text.ToString();
@@ -116,9 +116,15 @@ namespace Updater.Tests
         {
             using (var server = new Server())
             {
+                // A file that is already in the temporary folder is neither overwritten nor deleted by the update.
+                var temp = NewFolder();
+                var other = Path.Combine(temp, "abs.msi");
+                File.WriteAllText(other, "other");
                 string output;
-                Assert.Equal(0, RunUpdater(StandInRegistry, server.Url, out output));
+                Assert.Equal(0, RunUpdater(StandInRegistry, server.Url, out output, temp));
                 Assert.Contains("executed with the code 0", output);
+                Assert.Equal(new[] { other }, Directory.GetFiles(temp));
+                Assert.Equal("other", File.ReadAllText(other));
                 var served = server.Output();
                 Assert.Contains("GET /package.msi", served);
                 Assert.Contains("{\"event\": \"Updater Launched\"", served);
