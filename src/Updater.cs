@@ -24,11 +24,11 @@ namespace Updater
 
             foreach (string subKey in subKeys)
             {
-                RegistryKey sk1 = rk.OpenSubKey(subKey);
-                if (sk1 == null)
+                RegistryKey uninstallKey = rk.OpenSubKey(subKey);
+                if (uninstallKey == null)
                     continue;
-                string[] appKeyNames = sk1.GetSubKeyNames();
-                sk1.Close();
+                string[] appKeyNames = uninstallKey.GetSubKeyNames();
+                uninstallKey.Close();
                 foreach (string appKeyName in appKeyNames)
                 {
                     using (RegistryKey skApp = rk.OpenSubKey(subKey + @"\" + appKeyName))
