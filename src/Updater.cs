@@ -38,8 +38,7 @@ namespace Updater
                         string appDisplayName = (string)skApp.GetValue("DisplayName");
                         if (appDisplayName == nameToSearch)
                         {
-                            string appVersion = (string)skApp.GetValue("DisplayVersion");
-                            return appVersion;
+                            return (string)skApp.GetValue("DisplayVersion");
                         }
                     }
                 }
